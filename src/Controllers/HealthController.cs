@@ -1,0 +1,8 @@
+using Microsoft.AspNetCore.Mvc;
+
+namespace Syteto.AgentController.Controllers
+{
+    public class HealthController : ControllerBase
+    {
+    }
+}
