@@ -1,4 +1,4 @@
-using Syteto.API.EdgeController.V1.AgentControllerCommander;
+using static Syteto.API.EdgeController.V1.AgentControllerCommander;
 using Grpc.Core;
 using Grpc.Net.Client;
 using Prometheus;

@@ -1,0 +1,7 @@
+using AutoMapper;
+
+namespace Syteto.AgentController.Business;
+
+public class AutoMapperProfile : Profile
+{
+}

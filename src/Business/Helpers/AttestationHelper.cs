@@ -1,0 +1,23 @@
+using Syteto.AgentController.Business.Services.Clients;
+using Syteto.AgentController.Business.Services.Clients.Interfaces;
+
+namespace Syteto.AgentController.Business.Helpers;
+
+public class AttestationHelper(IAWSClient awsClient, IAzureClient azureClient)
+{
+    public async Task<(string Provider, string Document)?> GetAttestation()
+    {
+        var token = KubernetesClient.GetServiceAccountToken();
+        if (!string.IsNullOrEmpty(token))
+        {
+            return ("kubernetes", token);
+        }
+
+        if (await awsClient.GetInstanceIdentityDocument() is { } awsDocument)
+        {
+            return ("aws", awsDocument);
+        }
+
+        return await azureClient.GetAttestedDocument() is { } azureDocument ? ("azure", azureDocument) : null;
+    }
+}

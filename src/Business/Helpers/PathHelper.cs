@@ -1,0 +1,6 @@
+namespace Syteto.AgentController.Business.Helpers;
+
+public static class PathHelper
+{
+    public static string AgentControllerPath => AppContext.BaseDirectory;
+}

@@ -1,0 +1,11 @@
+using Syteto.AgentController.Business.Helpers.Interfaces;
+using Syteto.AgentController.Business.Services.APIs.Interfaces;
+using Syteto.Common.DTO.API;
+
+namespace Syteto.AgentController.Business.Services.APIs;
+
+public class AgentControllerService(IApiClient apiClient, SytetoUrlService urlService, IAgentControllerHelper agentControllerHelper) : IAgentControllerService
+{
+    public Task<ApiResponseDTO<RegistrationDTO>> Register(object request) =>
+        apiClient.Post<RegistrationDTO>(urlService.GetEdgeCtrl(agentControllerHelper.GetTenantId(), "/api/v1/agent-controllers/register"), request);
+}

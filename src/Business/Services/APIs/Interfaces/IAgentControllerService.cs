@@ -1,0 +1,8 @@
+using Syteto.Common.DTO.API;
+
+namespace Syteto.AgentController.Business.Services.APIs.Interfaces;
+
+public interface IAgentControllerService
+{
+    Task<ApiResponseDTO<RegistrationDTO>> Register(object request);
+}

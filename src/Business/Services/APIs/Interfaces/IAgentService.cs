@@ -1,0 +1,5 @@
+namespace Syteto.AgentController.Business.Services.APIs.Interfaces;
+
+public interface IAgentService
+{
+}

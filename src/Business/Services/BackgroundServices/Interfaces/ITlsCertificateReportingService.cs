@@ -1,0 +1,8 @@
+using System.Security.Cryptography.X509Certificates;
+
+namespace Syteto.AgentController.Business.Services.BackgroundServices.Interfaces;
+
+public interface ITlsCertificateReportingService
+{
+    void EnqueueTlsCertificate(X509Certificate2 certificate);
+}

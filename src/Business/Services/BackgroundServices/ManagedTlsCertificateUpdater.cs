@@ -1,0 +1,59 @@
+using System.Security.Cryptography.X509Certificates;
+using Syteto.AgentController.Business.Helpers;
+using Syteto.AgentController.Business.Services.PKI;
+using Syteto.AgentController.Business.Services.PKI.Interfaces;
+using Syteto.AgentController.Business.Services.StateService.Interfaces;
+using UpdaterEvents = Syteto.AgentController.Business.Helpers.LogEvents.AgentController.ManagedTlsCertificateUpdater;
+
+namespace Syteto.AgentController.Business.Services.BackgroundServices;
+
+public class ManagedTlsCertificateUpdater(
+    IStateService stateService,
+    ICertificateService certificateService,
+    IConfigurationRoot kestrelConfigurationRoot,
+    ILogger<ManagedTlsCertificateUpdater> logger) : BackgroundService
+{
+    private static readonly Action<ILogger, Exception?> LOGFailed =
+        LoggerMessage.Define(
+            LogLevel.Error,
+            EventIdGenerator.Generate(UpdaterEvents.Failed),
+            "Failed to update the managed TLS certificate");
+    private static readonly Action<ILogger, string, DateTime, Exception?> LOGUpdated =
+        LoggerMessage.Define<string, DateTime>(
+            LogLevel.Information,
+            EventIdGenerator.Generate(UpdaterEvents.Updated),
+            "Managed TLS certificate {Subject} installed; it expires {NotAfter:o}");
+
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        var hostname = ConfigService.ManagedTlsHostname;
+        if (string.IsNullOrEmpty(hostname) || ConfigService.CustomerManagedTlsEnabled)
+        {
+            return;
+        }
+
+        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(10));
+        do
+        {
+            try
+            {
+                if (stateService.IsRegistered && CertificateService.NeedsRenewal(stateService.ManagedTlsCertificate))
+                {
+                    var certificate = await certificateService.RequestCertificate(hostname, "managed-tls");
+                    var certPath = Path.Combine(PathHelper.AgentControllerPath, "managed-tls.pem");
+                    var keyPath = Path.Combine(PathHelper.AgentControllerPath, "managed-tls.key");
+                    File.WriteAllText(certPath, certificate.ExportCertificatePem());
+                    File.WriteAllText(keyPath, certificate.GetECDsaPrivateKey()!.ExportPkcs8PrivateKeyPem());
+                    ConfigService.SetHttpsEndpoints(kestrelConfigurationRoot, certPath, keyPath);
+                    stateService.ManagedTlsCertificate = certificate;
+                    LOGUpdated(logger, certificate.Subject, certificate.NotAfter, null);
+                }
+            }
+            catch (Exception ex)
+            {
+                LOGFailed(logger, ex);
+            }
+        }
+        while (await timer.WaitForNextTickAsync(stoppingToken));
+    }
+}

@@ -1,0 +1,6 @@
+namespace Syteto.AgentController.Business.Services.Clients.Interfaces;
+
+public interface IAzureClient
+{
+    Task<string?> GetAttestedDocument();
+}

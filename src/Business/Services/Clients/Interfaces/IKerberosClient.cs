@@ -1,0 +1,8 @@
+using System.Security.Cryptography.X509Certificates;
+
+namespace Syteto.AgentController.Business.Services.Clients.Interfaces;
+
+public interface IKerberosClient
+{
+    object? GetAttestationInfo(X509Certificate2 certificate);
+}

@@ -1,0 +1,33 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using Syteto.AgentController.Business.Services.Clients.Interfaces;
+using Syteto.AgentController.Business.Services.Storage.Interfaces;
+
+namespace Syteto.AgentController.Business.Services.Clients;
+
+public class KerberosClient(IHttpContextAccessor httpContextAccessor, IValueStorage storage) : IKerberosClient
+{
+    public object? GetAttestationInfo(X509Certificate2 certificate)
+    {
+        var principal = httpContextAccessor.HttpContext?.User.Identity;
+        if (principal?.IsAuthenticated != true)
+        {
+            return null;
+        }
+
+        var document = JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            principal = principal.Name,
+            agentControllerId = storage.GetSensitiveValue("agent_controller_id"),
+            issuedAt = DateTimeOffset.UtcNow
+        });
+        using var key = certificate.GetECDsaPrivateKey()!;
+        return new
+        {
+            document = Convert.ToBase64String(document),
+            signature = Convert.ToBase64String(key.SignData(document, HashAlgorithmName.SHA256)),
+            certificate = Convert.ToBase64String(certificate.RawData)
+        };
+    }
+}

@@ -1,0 +1,6 @@
+namespace Syteto.AgentController.Business.Services.Interfaces;
+
+public interface IEnvironmentService
+{
+    string GetHostName();
+}

@@ -1,0 +1,29 @@
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
+using Syteto.AgentController.Business.Services.Clients.Interfaces;
+using Syteto.AgentController.Business.Services.StateService.Interfaces;
+using Syteto.AgentController.Business.Services.Storage.Interfaces;
+using Syteto.AgentController.Business.Services.TokenService.Interfaces;
+using Syteto.Common.DTO.API;
+
+namespace Syteto.AgentController.Business.Services.StateService;
+
+public class StateService(IValueStorage storage, ITokenService tokenService, IKerberosClient kerberosClient) : IStateService
+{
+    public bool IsRegistered => !string.IsNullOrEmpty(storage.GetSensitiveValue("agent_controller_id"));
+
+    public X509Certificate2? KerberosAttestationCertificate { get; set; }
+
+    public X509Certificate2? ManagedTlsCertificate { get; set; }
+
+    public async Task<ApiResponseDTO<TokenDTO>> GetAgentToken() => IsRegistered
+        ? await tokenService.GetToken()
+        : new()
+        {
+            StatusCode = HttpStatusCode.ServiceUnavailable,
+            ErrorResult = new() { Success = false, Message = "Agent Controller is not registered." }
+        };
+
+    public object? GetKerberosAttestationInfo() =>
+        KerberosAttestationCertificate is { } certificate ? kerberosClient.GetAttestationInfo(certificate) : null;
+}

@@ -1,0 +1,7 @@
+namespace Syteto.AgentController.Business.Services.Storage.Interfaces;
+
+public interface IStoragePersistance
+{
+    string? Load();
+    void Save(string content);
+}

@@ -1,0 +1,13 @@
+using Syteto.AgentController.Business.Services.Clients.Interfaces;
+using Syteto.AgentController.Business.Services.Storage.Interfaces;
+
+namespace Syteto.AgentController.Business.Services.Storage;
+
+public class KubernetesPersistance(IKubernetesClient kubernetesClient) : IStoragePersistance
+{
+    private const string SecretName = "syteto-agent-controller";
+
+    public string? Load() => kubernetesClient.ReadSecret(SecretName);
+
+    public void Save(string content) => kubernetesClient.WriteSecret(SecretName, content);
+}

@@ -1,0 +1,7 @@
+using Syteto.AgentController.Business.Services.Storage.Interfaces;
+
+namespace Syteto.AgentController.Business.Services.Storage;
+
+public class KubernetesStorage(IStoragePersistance persistance) : FileStorage(persistance)
+{
+}

@@ -1,0 +1,8 @@
+using Syteto.Common.DTO.API;
+
+namespace Syteto.AgentController.Business.Services.TokenService.Interfaces;
+
+public interface ITokenRequestService
+{
+    Task<ApiResponseDTO<TokenDTO>> RequestToken();
+}

@@ -1,0 +1,10 @@
+using System.Net;
+
+namespace Syteto.Common.DTO.API;
+
+public class ApiResponseDTO<T>
+{
+    public HttpStatusCode StatusCode { get; set; }
+    public T? Result { get; set; }
+    public GenericResponseDTO? ErrorResult { get; set; }
+}

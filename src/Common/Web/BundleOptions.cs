@@ -1,0 +1,6 @@
+namespace Syteto.Common.Web;
+
+public class BundleOptions
+{
+    public bool AppendVersion { get; set; }
+}

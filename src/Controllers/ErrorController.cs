@@ -1,0 +1,13 @@
+using Microsoft.AspNetCore.Mvc;
+using Syteto.Common.DTO.API;
+
+namespace Syteto.AgentController.Controllers;
+
+[ApiExplorerSettings(IgnoreApi = true)]
+[Route("Error")]
+public class ErrorController : ControllerBase
+{
+    [Route("Error500")]
+    public IActionResult Error500() =>
+        StatusCode(StatusCodes.Status500InternalServerError, new GenericResponseDTO { Success = false, Message = "An internal error occurred." });
+}
