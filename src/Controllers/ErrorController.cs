@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Mvc;
-using Syteto.Common.DTO.API;
 
 namespace Syteto.AgentController.Controllers;
 

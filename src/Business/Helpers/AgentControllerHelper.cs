@@ -1,5 +1,3 @@
-using Syteto.AgentController.Business.Helpers.Interfaces;
-
 namespace Syteto.AgentController.Business.Helpers;
 
 public class AgentControllerHelper(IConfiguration configuration) : IAgentControllerHelper

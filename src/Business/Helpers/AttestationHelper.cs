@@ -1,5 +1,4 @@
 using Syteto.AgentController.Business.Services.Clients;
-using Syteto.AgentController.Business.Services.Clients.Interfaces;
 
 namespace Syteto.AgentController.Business.Helpers;
 

@@ -1,7 +1,4 @@
 using Microsoft.AspNetCore.Diagnostics.HealthChecks;
-using Syteto.AgentController.Business.Services.Clients.Interfaces;
-using Syteto.AgentController.Business.Services.Interfaces;
-using Syteto.AgentController.Business.Services.StateService.Interfaces;
 using Syteto.Common.Services;
 
 namespace Syteto.AgentController.Business.Services;

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Server.Kestrel.Https;
 using Serilog.Events;
 using Syteto.AgentController.Business.Services.KestrelConfiguration;

@@ -1,6 +1,3 @@
-using System.Net;
-using Syteto.AgentController.Business.Services.Interfaces;
-
 namespace Syteto.AgentController.Business.Services;
 
 public class EnvironmentService : IEnvironmentService

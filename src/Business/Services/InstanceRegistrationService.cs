@@ -1,7 +1,3 @@
-using Syteto.AgentController.Business.Helpers;
-using Syteto.AgentController.Business.Helpers.Interfaces;
-using Syteto.AgentController.Business.Services.Interfaces;
-
 namespace Syteto.AgentController.Business.Services;
 
 public class InstanceRegistrationService(AttestationHelper attestationHelper, IAgentControllerHelper agentControllerHelper) : IInstanceRegistrationService

@@ -1,10 +1,3 @@
-using Syteto.AgentController.Business.Helpers;
-using Syteto.AgentController.Business.Helpers.Interfaces;
-using Syteto.AgentController.Business.Services.APIs.Interfaces;
-using Syteto.AgentController.Business.Services.Interfaces;
-using Syteto.AgentController.Business.Services.Storage.Interfaces;
-using RegistrationServiceEvents = Syteto.AgentController.Business.Helpers.LogEvents.AgentController.RegistrationService;
-
 namespace Syteto.AgentController.Business.Services;
 
 public class RegistrationService(
@@ -17,7 +10,7 @@ public class RegistrationService(
     private static readonly Action<ILogger, string?, Exception?> LOGRegistrationFailed =
         LoggerMessage.Define<string?>(
             LogLevel.Error,
-            EventIdGenerator.Generate(RegistrationServiceEvents.RegistrationFailed),
+            EventIdGenerator.Generate(LogEvents.AgentController.RegistrationService.RegistrationFailed),
             "Registration of the Agent Controller failed; {Message}");
 
     public async Task<bool> Register()

@@ -1,7 +1,3 @@
-using Syteto.AgentController.Business.Helpers.Interfaces;
-using Syteto.AgentController.Business.Services.APIs.Interfaces;
-using Syteto.Common.DTO.API;
-
 namespace Syteto.AgentController.Business.Services.APIs;
 
 public class AgentControllerService(IApiClient apiClient, SytetoUrlService urlService, IAgentControllerHelper agentControllerHelper) : IAgentControllerService

@@ -1,5 +1,3 @@
-using Syteto.AgentController.Business.Services.APIs.Interfaces;
-
 namespace Syteto.AgentController.Business.Services.APIs;
 
 public class AgentService : IAgentService

@@ -1,7 +1,4 @@
-using System.Net;
 using System.Text.Json;
-using Syteto.AgentController.Business.Services.APIs.Interfaces;
-using Syteto.Common.DTO.API;
 
 namespace Syteto.AgentController.Business.Services.APIs;
 

@@ -1,10 +1,3 @@
-using Syteto.AgentController.Business.Helpers;
-using Syteto.AgentController.Business.Services.PKI;
-using Syteto.AgentController.Business.Services.PKI.Interfaces;
-using Syteto.AgentController.Business.Services.StateService.Interfaces;
-using Syteto.AgentController.Business.Services.Storage.Interfaces;
-using MonitorEvents = Syteto.AgentController.Business.Helpers.LogEvents.AgentController.KerberosAttestationCertificateExpirationMonitor;
-
 namespace Syteto.AgentController.Business.Services.BackgroundServices;
 
 public class KerberosAttestationCertificateExpirationMonitor(
@@ -16,7 +9,7 @@ public class KerberosAttestationCertificateExpirationMonitor(
     private static readonly Action<ILogger, Exception?> LOGFailed =
         LoggerMessage.Define(
             LogLevel.Error,
-            EventIdGenerator.Generate(MonitorEvents.Failed),
+            EventIdGenerator.Generate(LogEvents.AgentController.KerberosAttestationCertificateExpirationMonitor.Failed),
             "Failed to obtain the Kerberos attestation certificate");
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)

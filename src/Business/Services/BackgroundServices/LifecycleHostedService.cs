@@ -1,7 +1,5 @@
 using Serilog;
-using Syteto.AgentController.Business.Helpers;
 using Syteto.AgentController.Business.Managers;
-using LifecycleEvents = Syteto.AgentController.Business.Helpers.LogEvents.AgentController.LifecycleHostedService;
 
 namespace Syteto.AgentController.Business.Services.BackgroundServices;
 
@@ -10,7 +8,7 @@ public class LifecycleHostedService(WindowsServiceManager windowsServiceManager,
     private static readonly Action<Microsoft.Extensions.Logging.ILogger, bool, Exception?> LOGStarted =
         LoggerMessage.Define<bool>(
             LogLevel.Information,
-            EventIdGenerator.Generate(LifecycleEvents.Started),
+            EventIdGenerator.Generate(LogEvents.AgentController.LifecycleHostedService.Started),
             "Agent Controller started; running as a Windows service: {IsWindowsService}");
 
     public Task StartAsync(CancellationToken cancellationToken)

@@ -1,8 +1,3 @@
-using Syteto.AgentController.Business.Helpers;
-using Syteto.AgentController.Business.Services.PKI;
-using Syteto.AgentController.Business.Services.StateService.Interfaces;
-using MonitorEvents = Syteto.AgentController.Business.Helpers.LogEvents.AgentController.ManagedTlsCertificateExpirationMonitor;
-
 namespace Syteto.AgentController.Business.Services.BackgroundServices;
 
 public class ManagedTlsCertificateExpirationMonitor(
@@ -12,7 +7,7 @@ public class ManagedTlsCertificateExpirationMonitor(
     private static readonly Action<ILogger, DateTime, Exception?> LOGNeedsRenewal =
         LoggerMessage.Define<DateTime>(
             LogLevel.Warning,
-            EventIdGenerator.Generate(MonitorEvents.NeedsRenewal),
+            EventIdGenerator.Generate(LogEvents.AgentController.ManagedTlsCertificateExpirationMonitor.NeedsRenewal),
             "The managed TLS certificate needs renewal; it expires {NotAfter:o}");
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)

@@ -1,10 +1,3 @@
-using System.Security.Cryptography.X509Certificates;
-using Syteto.AgentController.Business.Helpers;
-using Syteto.AgentController.Business.Services.PKI;
-using Syteto.AgentController.Business.Services.PKI.Interfaces;
-using Syteto.AgentController.Business.Services.StateService.Interfaces;
-using UpdaterEvents = Syteto.AgentController.Business.Helpers.LogEvents.AgentController.ManagedTlsCertificateUpdater;
-
 namespace Syteto.AgentController.Business.Services.BackgroundServices;
 
 public class ManagedTlsCertificateUpdater(
@@ -16,12 +9,12 @@ public class ManagedTlsCertificateUpdater(
     private static readonly Action<ILogger, Exception?> LOGFailed =
         LoggerMessage.Define(
             LogLevel.Error,
-            EventIdGenerator.Generate(UpdaterEvents.Failed),
+            EventIdGenerator.Generate(LogEvents.AgentController.ManagedTlsCertificateUpdater.Failed),
             "Failed to update the managed TLS certificate");
     private static readonly Action<ILogger, string, DateTime, Exception?> LOGUpdated =
         LoggerMessage.Define<string, DateTime>(
             LogLevel.Information,
-            EventIdGenerator.Generate(UpdaterEvents.Updated),
+            EventIdGenerator.Generate(LogEvents.AgentController.ManagedTlsCertificateUpdater.Updated),
             "Managed TLS certificate {Subject} installed; it expires {NotAfter:o}");
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)

@@ -1,5 +1,3 @@
-using Syteto.AgentController.Business.Services.Clients.Interfaces;
-
 namespace Syteto.AgentController.Business.Services.Clients;
 
 public class AWSClient(IConfiguration configuration) : IAWSClient

@@ -1,8 +1,6 @@
 using Grpc.Core;
 using Microsoft.Extensions.Options;
 using Syteto.AgentController.Business.Config;
-using Syteto.AgentController.Business.Services.Clients.Interfaces;
-using Syteto.AgentController.Business.Services.TokenService.Interfaces;
 using Syteto.API.EdgeController.V1;
 using static Syteto.API.EdgeController.V1.AgentControllerCommander;
 

@@ -1,6 +1,5 @@
 using Grpc.Core;
 using Grpc.Net.Client;
-using Syteto.AgentController.Business.Services.Clients.Interfaces;
 
 namespace Syteto.AgentController.Business.Services.Clients;
 

@@ -1,8 +1,4 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
-using Syteto.AgentController.Business.Services.Clients.Interfaces;
-using Syteto.AgentController.Business.Services.Storage.Interfaces;
 
 namespace Syteto.AgentController.Business.Services.Clients;
 

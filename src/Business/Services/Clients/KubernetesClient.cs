@@ -1,9 +1,7 @@
-using System.Net;
 using System.Text;
 using k8s;
 using k8s.Autorest;
 using k8s.Models;
-using Syteto.AgentController.Business.Services.Clients.Interfaces;
 
 namespace Syteto.AgentController.Business.Services.Clients;
 

@@ -1,8 +1,3 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using Syteto.AgentController.Business.Services.Clients.Interfaces;
-using Syteto.AgentController.Business.Services.PKI.Interfaces;
-
 namespace Syteto.AgentController.Business.Services.PKI;
 
 public class CertificateService(IAgentControllerCommanderClientWrapper commanderClient) : ICertificateService

@@ -1,11 +1,3 @@
-using System.Net;
-using System.Security.Cryptography.X509Certificates;
-using Syteto.AgentController.Business.Services.Clients.Interfaces;
-using Syteto.AgentController.Business.Services.StateService.Interfaces;
-using Syteto.AgentController.Business.Services.Storage.Interfaces;
-using Syteto.AgentController.Business.Services.TokenService.Interfaces;
-using Syteto.Common.DTO.API;
-
 namespace Syteto.AgentController.Business.Services.StateService;
 
 public class StateService(IValueStorage storage, ITokenService tokenService, IKerberosClient kerberosClient) : IStateService

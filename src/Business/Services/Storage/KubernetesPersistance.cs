@@ -1,6 +1,3 @@
-using Syteto.AgentController.Business.Services.Clients.Interfaces;
-using Syteto.AgentController.Business.Services.Storage.Interfaces;
-
 namespace Syteto.AgentController.Business.Services.Storage;
 
 public class KubernetesPersistance(IKubernetesClient kubernetesClient) : IStoragePersistance

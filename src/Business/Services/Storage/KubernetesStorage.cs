@@ -1,5 +1,3 @@
-using Syteto.AgentController.Business.Services.Storage.Interfaces;
-
 namespace Syteto.AgentController.Business.Services.Storage;
 
 public class KubernetesStorage(IStoragePersistance persistance) : FileStorage(persistance)

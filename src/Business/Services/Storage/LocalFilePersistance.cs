@@ -1,6 +1,3 @@
-using Syteto.AgentController.Business.Helpers;
-using Syteto.AgentController.Business.Services.Storage.Interfaces;
-
 namespace Syteto.AgentController.Business.Services.Storage;
 
 public class LocalFilePersistance : IStoragePersistance

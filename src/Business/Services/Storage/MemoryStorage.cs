@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Syteto.AgentController.Business.Services.Storage.Interfaces;
 
 namespace Syteto.AgentController.Business.Services.Storage;
 

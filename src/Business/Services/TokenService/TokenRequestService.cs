@@ -1,9 +1,3 @@
-using Syteto.AgentController.Business.Helpers.Interfaces;
-using Syteto.AgentController.Business.Services.APIs.Interfaces;
-using Syteto.AgentController.Business.Services.Storage.Interfaces;
-using Syteto.AgentController.Business.Services.TokenService.Interfaces;
-using Syteto.Common.DTO.API;
-
 namespace Syteto.AgentController.Business.Services.TokenService;
 
 public class TokenRequestService(IApiClient apiClient, IValueStorage storage, SytetoUrlService urlService, IAgentControllerHelper agentControllerHelper) : ITokenRequestService

@@ -1,7 +1,3 @@
-using System.Net;
-using Syteto.AgentController.Business.Services.TokenService.Interfaces;
-using Syteto.Common.DTO.API;
-
 namespace Syteto.AgentController.Business.Services.TokenService;
 
 public class TokenService(IServiceScopeFactory scopeFactory) : ITokenService

@@ -1,5 +1,3 @@
-using System.Net;
-
 namespace Syteto.Common.DTO.API;
 
 public class ApiResponseDTO<T>

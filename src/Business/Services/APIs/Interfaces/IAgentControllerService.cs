@@ -1,5 +1,3 @@
-using Syteto.Common.DTO.API;
-
 namespace Syteto.AgentController.Business.Services.APIs.Interfaces;
 
 public interface IAgentControllerService

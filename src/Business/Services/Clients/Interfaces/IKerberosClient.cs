@@ -1,5 +1,3 @@
-using System.Security.Cryptography.X509Certificates;
-
 namespace Syteto.AgentController.Business.Services.Clients.Interfaces;
 
 public interface IKerberosClient

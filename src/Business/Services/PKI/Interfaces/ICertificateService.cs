@@ -1,5 +1,3 @@
-using System.Security.Cryptography.X509Certificates;
-
 namespace Syteto.AgentController.Business.Services.PKI.Interfaces;
 
 public interface ICertificateService

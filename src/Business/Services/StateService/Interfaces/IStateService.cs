@@ -1,6 +1,3 @@
-using System.Security.Cryptography.X509Certificates;
-using Syteto.Common.DTO.API;
-
 namespace Syteto.AgentController.Business.Services.StateService.Interfaces;
 
 public interface IStateService
