@@ -1,22 +1,10 @@
 using System.Net;
-using System.Text.Json;
 
 namespace Syteto.AgentController.Tests;
 
 public class AgentJobTests
 {
     private static readonly HttpClient _http = ProgramProcess.Http;
-
-    private static Task<HttpResponseMessage> PostToken(bool withHeader)
-    {
-        var request = new HttpRequestMessage(HttpMethod.Post, "http://localhost:5000/api/token");
-        if (withHeader)
-        {
-            request.Headers.Add("X-Syteto-AgentProxy", "proxy-1");
-        }
-
-        return _http.SendAsync(request);
-    }
 
     [Fact]
     public async Task StartsLogsSettingsAndRetriesRegistrationWithoutCloud()
@@ -34,8 +22,7 @@ public class AgentJobTests
         foreach (var tenant in new[] { "t1", "" })
         {
             using var agent = await ProgramProcess.StartAgent(new() { ["SYTETO_TENANT_ID"] = tenant });
-            using var health = JsonDocument.Parse(await _http.GetStringAsync("http://localhost:5000/health"));
-            var root = health.RootElement;
+            var root = await ProgramProcess.Health();
             Assert.Equal("Healthy", root.GetProperty("status").GetString());
             Assert.False(root.GetProperty("registered").GetBoolean());
             Assert.All(new[] { "version", "hostName", "edgeController" }, key => Assert.NotEmpty(root.GetProperty(key).GetString()!));
@@ -46,7 +33,7 @@ public class AgentJobTests
     public async Task MetricsServeVersionTokenRequestsAndCpuOnBothPorts()
     {
         using var agent = await ProgramProcess.StartAgent(new() { ["SYTETO_TENANT_ID"] = "t1", ["SYTETO_METRICS_ENABLED"] = "true" });
-        await PostToken(true);
+        await ProgramProcess.PostToken(true);
         foreach (var port in new[] { 5000, 9090 })
         {
             var metrics = await _http.GetStringAsync($"http://localhost:{port}/metrics");
@@ -61,7 +48,7 @@ public class AgentJobTests
     {
         using (var agent = await ProgramProcess.StartAgent(new()))
         {
-            var response = await PostToken(true);
+            var response = await ProgramProcess.PostToken(true);
             Assert.Equal(HttpStatusCode.ServiceUnavailable, response.StatusCode);
             Assert.Equal("{\"statusCode\":503,\"message\":\"Not Available.\"}", await response.Content.ReadAsStringAsync());
         }
@@ -78,8 +65,8 @@ public class AgentJobTests
     public async Task TokenNeedsTheProxyHeaderAndARegistration()
     {
         using var agent = await ProgramProcess.StartAgent(new() { ["SYTETO_TENANT_ID"] = "t1" });
-        Assert.Equal(HttpStatusCode.BadRequest, (await PostToken(false)).StatusCode);
-        var response = await PostToken(true);
+        Assert.Equal(HttpStatusCode.BadRequest, (await ProgramProcess.PostToken(false)).StatusCode);
+        var response = await ProgramProcess.PostToken(true);
         Assert.Equal(HttpStatusCode.ServiceUnavailable, response.StatusCode);
         Assert.Equal("{\"success\":false,\"message\":\"Agent Controller is not registered.\"}", await response.Content.ReadAsStringAsync());
     }

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text;
+using System.Text.Json;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -50,6 +51,45 @@ public sealed class ProgramProcess : IDisposable
         await agent.WaitFor("Application started");
         return agent;
     }
+
+    public static async Task<ProgramProcess> StartCloud(int days = 30)
+    {
+        var cloud = new ProgramProcess("stubs/Cloud/bin/Debug/net10.0/Cloud.dll", new(), "7443", CloudCertificate, days.ToString());
+        await cloud.WaitFor("Cloud stand-in listening");
+        return cloud;
+    }
+
+    public static readonly string CloudCertificate = Path.Combine(Path.GetTempPath(), "agent-controller-tests-cloud.pem");
+
+    public static Dictionary<string, string> CloudEnvironment(params (string Name, string Value)[] settings)
+    {
+        var environment = new Dictionary<string, string>
+        {
+            ["SSL_CERT_FILE"] = CloudCertificate,
+            ["SYTETO_STACK_DOMAIN"] = "localhost:7443",
+            ["SYTETO_TENANT_ID"] = "t1"
+        };
+        foreach (var (name, value) in settings)
+        {
+            environment[name] = value;
+        }
+
+        return environment;
+    }
+
+    public static Task<HttpResponseMessage> PostToken(bool withHeader)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, "http://localhost:5000/api/token");
+        if (withHeader)
+        {
+            request.Headers.Add("X-Syteto-AgentProxy", "proxy-1");
+        }
+
+        return Http.SendAsync(request);
+    }
+
+    public static async Task<JsonElement> Health(string scheme = "http", int port = 5000) =>
+        JsonDocument.Parse(await Http.GetStringAsync($"{scheme}://localhost:{port}/health")).RootElement;
 
     public async Task WaitFor(string text, int seconds = 30)
     {

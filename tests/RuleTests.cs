@@ -1,7 +1,12 @@
+using System.Net;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Serilog.Events;
 using Syteto.AgentController.Business.Services;
 using Syteto.AgentController.Business.Services.Storage;
+using Syteto.AgentController.Business.Services.TokenService;
+using Syteto.AgentController.Business.Services.TokenService.Interfaces;
+using Syteto.Common.DTO.API;
 
 namespace Syteto.AgentController.Tests;
 
@@ -59,5 +64,35 @@ public class RuleTests
         var urls = new SytetoUrlService(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["SYTETO_STACK_DOMAIN"] = "example.test" }).Build());
         Assert.Equal("https://t1.ec.example.test/api/v1/x", urls.GetEdgeCtrl("t1", "/api/v1/x"));
         Assert.Equal("https://ec.example.test", urls.GetEdgeCtrl(string.Empty, string.Empty));
+    }
+
+    private sealed class CountingTokenRequests(int expiresIn, HttpStatusCode status) : ITokenRequestService
+    {
+        public int Calls { get; private set; }
+
+        public Task<ApiResponseDTO<TokenDTO>> RequestToken()
+        {
+            Calls++;
+            return Task.FromResult(new ApiResponseDTO<TokenDTO>
+            {
+                StatusCode = status,
+                Result = status == HttpStatusCode.OK ? new TokenDTO { AccessToken = $"token-{Calls}", ExpiresIn = expiresIn } : null
+            });
+        }
+    }
+
+    [Theory]
+    [InlineData(3600, HttpStatusCode.OK, 1)]
+    [InlineData(60, HttpStatusCode.OK, 2)]
+    [InlineData(3600, HttpStatusCode.Unauthorized, 2)]
+    public async Task TokenCacheReusesUntilAMinuteBeforeExpiryAndKeepsNoFailure(int expiresIn, HttpStatusCode status, int requests)
+    {
+        var tokenRequests = new CountingTokenRequests(expiresIn, status);
+        var scopeFactory = new ServiceCollection().AddSingleton<ITokenRequestService>(tokenRequests).BuildServiceProvider().GetRequiredService<IServiceScopeFactory>();
+        var tokens = new TokenService(scopeFactory);
+        await tokens.GetToken();
+        var second = await tokens.GetToken();
+        Assert.Equal(requests, tokenRequests.Calls);
+        Assert.Equal(status, second.StatusCode);
     }
 }
