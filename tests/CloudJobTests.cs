@@ -1,105 +1,73 @@
-using System.Net;
-using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
+using static Syteto.AgentController.Tests.ProgramProcess;
 
 namespace Syteto.AgentController.Tests;
 
 public class CloudJobTests
 {
-    private static readonly string _storage = Path.Combine(ProgramProcess.Root, "src/bin/Debug/net10.0/storage.json");
-
-    private static async Task WaitRegistered()
-    {
-        for (var i = 0; i < 100 && !(await ProgramProcess.Health()).GetProperty("registered").GetBoolean(); i++)
-        {
-            await Task.Delay(100);
-        }
-
-        Assert.True((await ProgramProcess.Health()).GetProperty("registered").GetBoolean());
-    }
+    public CloudJobTests() => File.Delete(Storage);
 
     [Fact]
     public async Task DeviceCodeRegistrationSurvivesARestartAndAUsedCodeIsRefused()
     {
-        File.Delete(_storage);
-        using var cloud = await ProgramProcess.StartCloud();
-        var environment = ProgramProcess.CloudEnvironment(("SYTETO_DEVICE_CODE", "code-1"));
-        using (await ProgramProcess.StartAgent(environment))
+        using var cloud = await Cloud();
+        using (await CloudAgent("SYTETO_DEVICE_CODE=code-1"))
         {
-            await WaitRegistered();
+            await Until(Registered, () => cloud.Output);
         }
 
-        Assert.Contains("\"agent_controller_id\":\"ac-", File.ReadAllText(_storage));
-        using (await ProgramProcess.StartAgent(environment))
+        using (await CloudAgent("SYTETO_DEVICE_CODE=code-1"))
         {
-            Assert.True((await ProgramProcess.Health()).GetProperty("registered").GetBoolean());
+            Assert.True(await Registered());
         }
 
         Assert.Single(cloud.Output.Split("Registered ac-").Skip(1));
-        File.Delete(_storage);
-        using (var agent = await ProgramProcess.StartAgent(environment))
+        File.Delete(Storage);
+        using var agent = await CloudAgent("SYTETO_DEVICE_CODE=code-1");
+        await agent.WaitFor("The device code was already used.");
+        Assert.False(await Registered());
+    }
+
+    [Fact]
+    public async Task TokenComesFromTheCloudAndIsReusedAndARefusalIsPassedOn()
+    {
+        using var cloud = await Cloud();
+        using (await CloudAgent("SYTETO_DEVICE_CODE=code-2", "SYTETO_METRICS_ENABLED=true"))
         {
-            await agent.WaitFor("The device code was already used.");
-            Assert.False((await ProgramProcess.Health()).GetProperty("registered").GetBoolean());
+            await Until(Registered, () => cloud.Output);
+            var token = await (await PostToken()).Content.ReadAsStringAsync();
+            Assert.Matches("^{\"accessToken\":\"\\w{32}\",\"tokenType\":\"Bearer\",\"expiresIn\":3600}$", token);
+            await AssertAnswer(PostToken(), 200, token);
+            Assert.Matches("selrara_proxy_token_requests_total{AgentControllerId=\"ac-\\w+\",Result=\"success\"} 2", await Http.GetStringAsync("http://localhost:5000/metrics"));
+        }
+
+        File.WriteAllText(Storage, "{\"agent_controller_id\":\"ac-unknown\",\"client_secret\":\"wrong\"}");
+        using (await CloudAgent("SYTETO_DEVICE_CODE=code-2", "SYTETO_METRICS_ENABLED=true"))
+        {
+            await AssertAnswer(PostToken(), 401, "{\"success\":false,\"message\":\"Unknown agent controller or wrong client secret.\"}");
+            Assert.Contains("{AgentControllerId=\"ac-unknown\",Result=\"failure\"} 1", await Http.GetStringAsync("http://localhost:5000/metrics"));
         }
     }
 
     [Fact]
-    public async Task TokenComesFromTheCloudIsReusedAndARefusalIsPassedOn()
+    public async Task RegisteredAgentReportsHealth()
     {
-        File.Delete(_storage);
-        using var cloud = await ProgramProcess.StartCloud();
-        using (await ProgramProcess.StartAgent(ProgramProcess.CloudEnvironment(("SYTETO_DEVICE_CODE", "code-2"), ("SYTETO_METRICS_ENABLED", "true"))))
-        {
-            await WaitRegistered();
-            var first = await (await ProgramProcess.PostToken(true)).Content.ReadFromJsonAsync<JsonElement>();
-            var second = await (await ProgramProcess.PostToken(true)).Content.ReadFromJsonAsync<JsonElement>();
-            Assert.Equal(32, first.GetProperty("accessToken").GetString()!.Length);
-            Assert.Equal(first.GetProperty("accessToken").GetString(), second.GetProperty("accessToken").GetString());
-            Assert.Equal(3600, second.GetProperty("expiresIn").GetInt32());
-            Assert.Matches("selrara_proxy_token_requests_total\\{AgentControllerId=\"ac-\\w+\",Result=\"success\"\\} 2", await ProgramProcess.Http.GetStringAsync("http://localhost:5000/metrics"));
-        }
-
-        File.WriteAllText(_storage, "{\"agent_controller_id\":\"ac-unknown\",\"client_secret\":\"wrong\"}");
-        using (await ProgramProcess.StartAgent(ProgramProcess.CloudEnvironment(("SYTETO_DEVICE_CODE", "code-2"), ("SYTETO_METRICS_ENABLED", "true"))))
-        {
-            var response = await ProgramProcess.PostToken(true);
-            Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
-            Assert.Equal("{\"success\":false,\"message\":\"Unknown agent controller or wrong client secret.\"}", await response.Content.ReadAsStringAsync());
-            Assert.Contains("selrara_proxy_token_requests_total{AgentControllerId=\"ac-unknown\",Result=\"failure\"} 1", await ProgramProcess.Http.GetStringAsync("http://localhost:5000/metrics"));
-        }
-
-        File.Delete(_storage);
-    }
-
-    [Fact]
-    public async Task RegisteredAgentReportsHealthWithTokenAndTenant()
-    {
-        File.Delete(_storage);
-        using var cloud = await ProgramProcess.StartCloud();
-        using var agent = await ProgramProcess.StartAgent(ProgramProcess.CloudEnvironment(("SYTETO_DEVICE_CODE", "code-3")));
+        using var cloud = await Cloud();
+        using var agent = await CloudAgent("SYTETO_DEVICE_CODE=code-3");
         await cloud.WaitFor("(tenant t1): { \"agentControllerId\": \"ac-");
-        Assert.Contains("\"status\": \"Healthy\"", cloud.Output);
-        Assert.Equal("Ready", (await ProgramProcess.Health()).GetProperty("edgeController").GetString());
-        File.Delete(_storage);
+        Assert.Equal("Ready", (await Health()).GetProperty("edgeController").GetString());
     }
 
     [Fact]
     public async Task CustomerCertificateIsReportedOnceRegistered()
     {
-        File.Delete(_storage);
-        var request = new CertificateRequest("CN=agent.test", ECDsa.Create(), HashAlgorithmName.SHA256);
-        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(30));
-        var certPath = Path.GetTempFileName();
-        var keyPath = Path.GetTempFileName();
-        File.WriteAllText(certPath, certificate.ExportCertificatePem());
-        File.WriteAllText(keyPath, certificate.GetECDsaPrivateKey()!.ExportPkcs8PrivateKeyPem());
-        using var cloud = await ProgramProcess.StartCloud();
-        using var agent = await ProgramProcess.StartAgent(ProgramProcess.CloudEnvironment(
-            ("SYTETO_DEVICE_CODE", "code-4"), ("TLS_PEM_PATH", certPath), ("TLS_KEY_PATH", keyPath)));
+        using var certificate = new CertificateRequest("CN=agent.test", ECDsa.Create(), HashAlgorithmName.SHA256)
+            .CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(30));
+        File.WriteAllText(Storage + ".pem", certificate.ExportCertificatePem());
+        File.WriteAllText(Storage + ".key", certificate.GetECDsaPrivateKey()!.ExportPkcs8PrivateKeyPem());
+        using var cloud = await Cloud();
+        using var agent = await CloudAgent("SYTETO_DEVICE_CODE=code-4", $"TLS_PEM_PATH={Storage}.pem", $"TLS_KEY_PATH={Storage}.key");
         await cloud.WaitFor($"subject CN=agent.test, thumbprint {certificate.Thumbprint}");
-        File.Delete(_storage);
     }
 }

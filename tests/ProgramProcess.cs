@@ -1,83 +1,55 @@
 using System.Diagnostics;
-using System.Text;
 using System.Text.Json;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Syteto.AgentController.Tests;
 
-// Runs a built program of this repository as a user would, and keeps what it prints.
+// Runs a built program of this repository as a user would, keeping what it prints.
 public sealed class ProgramProcess : IDisposable
 {
     public static readonly string Root = FindRoot(AppContext.BaseDirectory);
+    public static readonly string Storage = Path.Combine(Root, "src/bin/Debug/net10.0/storage.json");
+    public static readonly string CloudPem = Path.Combine(Path.GetTempPath(), "cloud-stand-in.pem");
     public static readonly HttpClient Http = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
 
     private readonly Process _process;
-    private readonly StringBuilder _output = new();
+    private string _output = string.Empty;
 
-    public ProgramProcess(string dll, Dictionary<string, string> environment, params string[] arguments)
+    private ProgramProcess(string dll, string[] settings, params string[] arguments)
     {
-        var info = new ProcessStartInfo("dotnet", [Path.Combine(Root, dll), .. arguments])
+        var info = new ProcessStartInfo("dotnet", [Path.Combine(Root, dll), .. arguments]) { RedirectStandardOutput = true, WorkingDirectory = Root };
+        foreach (var setting in settings)
         {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            WorkingDirectory = Root
-        };
-        foreach (var key in info.Environment.Keys.Where(k => k.StartsWith("SYTETO_") || k.StartsWith("TLS_") || k == "SELRARA_ID").ToList())
-        {
-            info.Environment.Remove(key);
-        }
-
-        foreach (var (key, value) in environment)
-        {
-            info.Environment[key] = value;
+            info.Environment[setting.Split('=')[0]] = setting.Split('=', 2)[1];
         }
 
         _process = Process.Start(info)!;
-        _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        _process.OutputDataReceived += (_, e) => { lock (this) _output += e.Data + "\n"; };
         _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
     }
 
     public string Output
     {
-        get { lock (_output) return _output.ToString(); }
+        get { lock (this) return _output; }
     }
 
-    public static async Task<ProgramProcess> StartAgent(Dictionary<string, string> environment)
+    public static Task<ProgramProcess> Agent(params string[] settings) =>
+        Started(new("src/bin/Debug/net10.0/Syteto.AgentController.dll", settings), "Application started");
+
+    public static Task<ProgramProcess> CloudAgent(params string[] settings) =>
+        Agent([$"SSL_CERT_FILE={CloudPem}", "SYTETO_STACK_DOMAIN=localhost:7443", "SYTETO_TENANT_ID=t1", .. settings]);
+
+    public static Task<ProgramProcess> Cloud(int days = 30) =>
+        Started(new("stubs/Cloud/bin/Debug/net10.0/Cloud.dll", [], "7443", CloudPem, $"{days}"), "Cloud stand-in listening");
+
+    private static async Task<ProgramProcess> Started(ProgramProcess process, string text)
     {
-        var agent = new ProgramProcess("src/bin/Debug/net10.0/Syteto.AgentController.dll", environment);
-        await agent.WaitFor("Application started");
-        return agent;
+        await process.WaitFor(text);
+        return process;
     }
 
-    public static async Task<ProgramProcess> StartCloud(int days = 30)
-    {
-        var cloud = new ProgramProcess("stubs/Cloud/bin/Debug/net10.0/Cloud.dll", new(), "7443", CloudCertificate, days.ToString());
-        await cloud.WaitFor("Cloud stand-in listening");
-        return cloud;
-    }
-
-    public static readonly string CloudCertificate = Path.Combine(Path.GetTempPath(), "agent-controller-tests-cloud.pem");
-
-    public static Dictionary<string, string> CloudEnvironment(params (string Name, string Value)[] settings)
-    {
-        var environment = new Dictionary<string, string>
-        {
-            ["SSL_CERT_FILE"] = CloudCertificate,
-            ["SYTETO_STACK_DOMAIN"] = "localhost:7443",
-            ["SYTETO_TENANT_ID"] = "t1"
-        };
-        foreach (var (name, value) in settings)
-        {
-            environment[name] = value;
-        }
-
-        return environment;
-    }
-
-    public static Task<HttpResponseMessage> PostToken(bool withHeader)
+    public static Task<HttpResponseMessage> PostToken(bool withHeader = true)
     {
         var request = new HttpRequestMessage(HttpMethod.Post, "http://localhost:5000/api/token");
         if (withHeader)
@@ -88,18 +60,28 @@ public sealed class ProgramProcess : IDisposable
         return Http.SendAsync(request);
     }
 
-    public static async Task<JsonElement> Health(string scheme = "http", int port = 5000) =>
-        JsonDocument.Parse(await Http.GetStringAsync($"{scheme}://localhost:{port}/health")).RootElement;
+    public static async Task<JsonElement> Health() => JsonDocument.Parse(await Http.GetStringAsync("http://localhost:5000/health")).RootElement;
 
-    public async Task WaitFor(string text, int seconds = 30)
+    public static async Task<bool> Registered() => (await Health()).GetProperty("registered").GetBoolean();
+
+    public static async Task AssertAnswer(Task<HttpResponseMessage> request, int status, string body)
     {
-        for (var i = 0; i < seconds * 10 && !Output.Contains(text); i++)
+        var response = await request;
+        Assert.Equal(status, (int)response.StatusCode);
+        Assert.Equal(body, await response.Content.ReadAsStringAsync());
+    }
+
+    public static async Task Until(Func<Task<bool>> condition, Func<string> failure)
+    {
+        for (var i = 0; i < 300 && !await condition(); i++)
         {
             await Task.Delay(100);
         }
 
-        Assert.True(Output.Contains(text), $"'{text}' not seen in:\n{Output}");
+        Assert.True(await condition(), failure());
     }
+
+    public Task WaitFor(string text) => Until(() => Task.FromResult(Output.Contains(text)), () => $"'{text}' not in:\n{Output}");
 
     public void Dispose()
     {

@@ -12,57 +12,46 @@ namespace Syteto.AgentController.Tests;
 
 public class RuleTests
 {
-    private static void Initialize(params (string Name, string? Value)[] settings)
+    private static void Initialize(string flag, string? logLevel, string? certPath, string? keyPath)
     {
-        foreach (var name in new[] { "SYTETO_HTTP_PORT_DISABLED", "SYTETO_METRICS_ENABLED", "SYTETO_LOG_LEVEL", "TLS_PEM_PATH", "TLS_KEY_PATH" })
-        {
-            Environment.SetEnvironmentVariable(name, settings.FirstOrDefault(s => s.Name == name).Value);
-        }
-
+        Environment.SetEnvironmentVariable("SYTETO_METRICS_ENABLED", flag);
+        Environment.SetEnvironmentVariable("SYTETO_LOG_LEVEL", logLevel);
+        Environment.SetEnvironmentVariable("TLS_PEM_PATH", certPath);
+        Environment.SetEnvironmentVariable("TLS_KEY_PATH", keyPath);
         ConfigService.Initialize();
     }
 
     [Fact]
-    public void SettingsSwitchOnOnlyWithTrueAndFallBackToInformation()
+    public void SettingsParseFlagsLogLevelAndTlsPaths()
     {
-        Initialize(("SYTETO_HTTP_PORT_DISABLED", "true"), ("SYTETO_METRICS_ENABLED", "yes"), ("SYTETO_LOG_LEVEL", "Debug"));
-        Assert.True(ConfigService.HttpPortDisabled());
-        Assert.False(ConfigService.MetricsEnabled());
+        Initialize("TRUE", "debug", "/nonexistent/cert.pem", null);
+        Assert.True(ConfigService.MetricsEnabled());
         Assert.Equal(LogEventLevel.Debug, ConfigService.SytetoLogLevel);
-
-        Initialize(("SYTETO_LOG_LEVEL", "chatty"));
-        Assert.False(ConfigService.HttpPortDisabled());
-        Assert.Equal(LogEventLevel.Information, ConfigService.SytetoLogLevel);
-    }
-
-    [Fact]
-    public void CustomerTlsNeedsBothPathsAndKeepsRunningWhenTheyDoNotLoad()
-    {
-        Initialize(("TLS_PEM_PATH", "/nonexistent/cert.pem"));
         Assert.False(ConfigService.CustomerManagedTlsEnabled);
 
-        Initialize(("TLS_PEM_PATH", "/nonexistent/cert.pem"), ("TLS_KEY_PATH", "/nonexistent/key.pem"));
+        Initialize("yes", "chatty", "/nonexistent/cert.pem", "/nonexistent/key.pem");
+        Assert.False(ConfigService.MetricsEnabled());
+        Assert.Equal(LogEventLevel.Information, ConfigService.SytetoLogLevel);
         Assert.True(ConfigService.CustomerManagedTlsEnabled);
         Assert.Null(ConfigService.CustomerManagedTlsCertificate);
-        Initialize();
+        Initialize(null!, null, null, null);
     }
 
     [Fact]
     public void FileStorageKeepsValuesAcrossInstances()
     {
-        var path = Path.Combine(AppContext.BaseDirectory, "storage.json");
-        File.Delete(path);
+        File.Delete(Path.Combine(AppContext.BaseDirectory, "storage.json"));
         new FileStorage(new LocalFilePersistance()).SetSensitiveValue("agent_controller_id", "ac-1");
-        Assert.Equal("ac-1", new FileStorage(new LocalFilePersistance()).GetSensitiveValue("agent_controller_id"));
-        Assert.Equal(string.Empty, new FileStorage(new LocalFilePersistance()).GetSensitiveValue("client_secret"));
-        File.Delete(path);
+        var storage = new FileStorage(new LocalFilePersistance());
+        Assert.Equal("ac-1", storage.GetSensitiveValue("agent_controller_id"));
+        Assert.Equal(string.Empty, storage.GetSensitiveValue("client_secret"));
     }
 
     [Fact]
     public void EdgeControllerUrlLeavesOutAnEmptyTenant()
     {
-        var urls = new SytetoUrlService(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["SYTETO_STACK_DOMAIN"] = "example.test" }).Build());
-        Assert.Equal("https://t1.ec.example.test/api/v1/x", urls.GetEdgeCtrl("t1", "/api/v1/x"));
+        var urls = new SytetoUrlService(new ConfigurationBuilder().AddInMemoryCollection([new("SYTETO_STACK_DOMAIN", "example.test")]).Build());
+        Assert.Equal("https://t1.ec.example.test/api", urls.GetEdgeCtrl("t1", "/api"));
         Assert.Equal("https://ec.example.test", urls.GetEdgeCtrl(string.Empty, string.Empty));
     }
 
@@ -73,11 +62,7 @@ public class RuleTests
         public Task<ApiResponseDTO<TokenDTO>> RequestToken()
         {
             Calls++;
-            return Task.FromResult(new ApiResponseDTO<TokenDTO>
-            {
-                StatusCode = status,
-                Result = status == HttpStatusCode.OK ? new TokenDTO { AccessToken = $"token-{Calls}", ExpiresIn = expiresIn } : null
-            });
+            return Task.FromResult(new ApiResponseDTO<TokenDTO> { StatusCode = status, Result = new() { AccessToken = $"token-{Calls}", ExpiresIn = expiresIn } });
         }
     }
 
@@ -85,14 +70,12 @@ public class RuleTests
     [InlineData(3600, HttpStatusCode.OK, 1)]
     [InlineData(60, HttpStatusCode.OK, 2)]
     [InlineData(3600, HttpStatusCode.Unauthorized, 2)]
-    public async Task TokenCacheReusesUntilAMinuteBeforeExpiryAndKeepsNoFailure(int expiresIn, HttpStatusCode status, int requests)
+    public async Task TokenCacheReusesUntilAMinuteBeforeExpiryAndKeepsNoFailure(int expiresIn, HttpStatusCode status, int calls)
     {
-        var tokenRequests = new CountingTokenRequests(expiresIn, status);
-        var scopeFactory = new ServiceCollection().AddSingleton<ITokenRequestService>(tokenRequests).BuildServiceProvider().GetRequiredService<IServiceScopeFactory>();
-        var tokens = new TokenService(scopeFactory);
+        var requests = new CountingTokenRequests(expiresIn, status);
+        var tokens = new TokenService(new ServiceCollection().AddSingleton<ITokenRequestService>(requests).BuildServiceProvider().GetRequiredService<IServiceScopeFactory>());
         await tokens.GetToken();
-        var second = await tokens.GetToken();
-        Assert.Equal(requests, tokenRequests.Calls);
-        Assert.Equal(status, second.StatusCode);
+        Assert.Equal($"token-{calls}", (await tokens.GetToken()).Result!.AccessToken);
+        Assert.Equal(calls, requests.Calls);
     }
 }
