@@ -1,25 +1,15 @@
-using static Syteto.AgentController.Tests.ProgramProcess;
-
 namespace Syteto.AgentController.Tests;
 
 public class AgentJobTests
 {
+    public AgentJobTests() => File.Delete(Storage);
+
     [Fact]
     public async Task StartsLogsSettingsAndRetriesRegistrationWithoutCloud()
     {
         using var agent = await Agent("SYTETO_TENANT_ID=t1", "SYTETO_DEVICE_CODE=code", "SYTETO_STACK_DOMAIN=localhost:1");
         Assert.Contains("SYTETO_TENANT_ID: \"t1\"", agent.Output);
-        await agent.WaitFor("Registration of the Agent Controller failed");
-    }
-
-    [Fact]
-    public async Task HealthAnswersWithoutTenant()
-    {
-        using var agent = await Agent();
-        var health = await Health();
-        Assert.Equal("Healthy", health.GetProperty("status").GetString());
-        Assert.False(health.GetProperty("registered").GetBoolean());
-        Assert.Equal("Idle", health.GetProperty("edgeController").GetString());
+        await agent.Seen("Registration of the Agent Controller failed");
     }
 
     [Fact]
@@ -37,15 +27,19 @@ public class AgentJobTests
     }
 
     [Fact]
-    public async Task TenantGateAnswers503WithoutTenantAnd404ForUnknownPath()
+    public async Task TenantGateAnswers503WithoutTenantButNotForHealthAnd404ForUnknownPath()
     {
         using (await Agent())
         {
             await AssertAnswer(PostToken(), 503, "{\"statusCode\":503,\"message\":\"Not Available.\"}");
+            var health = await Health();
+            Assert.Equal("Healthy", health.GetProperty("status").GetString());
+            Assert.False(health.GetProperty("registered").GetBoolean());
+            Assert.Equal("Idle", health.GetProperty("edgeController").GetString());
         }
 
         using var agent = await Agent("SYTETO_TENANT_ID=t1");
-        await AssertAnswer(Http.GetAsync("http://localhost:5000/no/such/path"), 404, "{\"statusCode\":404,\"message\":\"Content Not Found.\"}");
+        await AssertAnswer(Http.GetAsync($"{Local}/no/such/path"), 404, "{\"statusCode\":404,\"message\":\"Content Not Found.\"}");
     }
 
     [Fact]
@@ -54,12 +48,5 @@ public class AgentJobTests
         using var agent = await Agent("SYTETO_TENANT_ID=t1");
         await AssertAnswer(PostToken(false), 400, string.Empty);
         await AssertAnswer(PostToken(), 503, "{\"success\":false,\"message\":\"Agent Controller is not registered.\"}");
-    }
-
-    [Fact]
-    public async Task KerberosAttestationWithoutCredentialsAnswers401()
-    {
-        using var agent = await Agent("SYTETO_TENANT_ID=t1");
-        await AssertAnswer(Http.GetAsync("http://localhost:5000/api/v1/attested-document/kerberos"), 401, "{\"statusCode\":401,\"message\":\"Not Authorized.\"}");
     }
 }

@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using static Syteto.AgentController.Tests.ProgramProcess;
-
 namespace Syteto.AgentController.Tests;
 
 public class CloudJobTests
@@ -25,7 +21,7 @@ public class CloudJobTests
         Assert.Single(cloud.Output.Split("Registered ac-").Skip(1));
         File.Delete(Storage);
         using var agent = await CloudAgent("SYTETO_DEVICE_CODE=code-1");
-        await agent.WaitFor("The device code was already used.");
+        await agent.Seen("The device code was already used.");
         Assert.False(await Registered());
     }
 
@@ -39,35 +35,40 @@ public class CloudJobTests
             var token = await (await PostToken()).Content.ReadAsStringAsync();
             Assert.Matches("^{\"accessToken\":\"\\w{32}\",\"tokenType\":\"Bearer\",\"expiresIn\":3600}$", token);
             await AssertAnswer(PostToken(), 200, token);
-            Assert.Matches("selrara_proxy_token_requests_total{AgentControllerId=\"ac-\\w+\",Result=\"success\"} 2", await Http.GetStringAsync("http://localhost:5000/metrics"));
+            Assert.Matches("selrara_proxy_token_requests_total{AgentControllerId=\"ac-\\w+\",Result=\"success\"} 2", await Http.GetStringAsync($"{Local}/metrics"));
         }
 
         File.WriteAllText(Storage, "{\"agent_controller_id\":\"ac-unknown\",\"client_secret\":\"wrong\"}");
         using (await CloudAgent("SYTETO_DEVICE_CODE=code-2", "SYTETO_METRICS_ENABLED=true"))
         {
             await AssertAnswer(PostToken(), 401, "{\"success\":false,\"message\":\"Unknown agent controller or wrong client secret.\"}");
-            Assert.Contains("{AgentControllerId=\"ac-unknown\",Result=\"failure\"} 1", await Http.GetStringAsync("http://localhost:5000/metrics"));
+            Assert.Contains("{AgentControllerId=\"ac-unknown\",Result=\"failure\"} 1", await Http.GetStringAsync($"{Local}/metrics"));
         }
     }
 
     [Fact]
-    public async Task RegisteredAgentReportsHealth()
+    public async Task RegisteredAgentReportsHealthAndItsCustomerCertificate()
     {
+        var thumbprint = WriteCertificate("CN=agent.test");
         using var cloud = await Cloud();
-        using var agent = await CloudAgent("SYTETO_DEVICE_CODE=code-3");
-        await cloud.WaitFor("(tenant t1): { \"agentControllerId\": \"ac-");
+        using var agent = await CloudAgent([.. Tls, "SYTETO_DEVICE_CODE=code-3"]);
+        await cloud.Seen("(tenant t1): { \"agentControllerId\": \"ac-");
+        await cloud.Seen($"subject CN=agent.test, thumbprint {thumbprint}");
         Assert.Equal("Ready", (await Health()).GetProperty("edgeController").GetString());
     }
 
     [Fact]
-    public async Task CustomerCertificateIsReportedOnceRegistered()
+    public async Task InstanceRegistersByAttestationAfreshAfterEachStart()
     {
-        using var certificate = new CertificateRequest("CN=agent.test", ECDsa.Create(), HashAlgorithmName.SHA256)
-            .CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(30));
-        File.WriteAllText(Storage + ".pem", certificate.ExportCertificatePem());
-        File.WriteAllText(Storage + ".key", certificate.GetECDsaPrivateKey()!.ExportPkcs8PrivateKeyPem());
         using var cloud = await Cloud();
-        using var agent = await CloudAgent("SYTETO_DEVICE_CODE=code-4", $"TLS_PEM_PATH={Storage}.pem", $"TLS_KEY_PATH={Storage}.key");
-        await cloud.WaitFor($"subject CN=agent.test, thumbprint {certificate.Thumbprint}");
+        foreach (var registrations in new[] { 1, 2 })
+        {
+            using var agent = await CloudAgent("SELRARA_ID=ac-instance", "SYTETO_METADATA_ENDPOINT=https://localhost:7443");
+            await Until(() => Task.FromResult(cloud.Output.Split("Registered ac-instance by aws").Length > registrations), () => cloud.Output);
+        }
+
+        using var unidentified = await CloudAgent("SYTETO_METADATA_ENDPOINT=https://localhost:7443");
+        await unidentified.Seen("no device code is set, and no agent controller id with an instance attestation.");
+        Assert.False(File.Exists(Storage));
     }
 }

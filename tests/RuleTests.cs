@@ -2,7 +2,11 @@ using System.Net;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog.Events;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Syteto.AgentController.Business.Services;
+using Syteto.AgentController.Business.Services.Clients.Interfaces;
+using Syteto.AgentController.Business.Services.PKI;
 using Syteto.AgentController.Business.Services.Storage;
 using Syteto.AgentController.Business.Services.TokenService;
 using Syteto.AgentController.Business.Services.TokenService.Interfaces;
@@ -12,12 +16,13 @@ namespace Syteto.AgentController.Tests;
 
 public class RuleTests
 {
-    private static void Initialize(string flag, string? logLevel, string? certPath, string? keyPath)
+    private static void Initialize(params string?[] values)
     {
-        Environment.SetEnvironmentVariable("SYTETO_METRICS_ENABLED", flag);
-        Environment.SetEnvironmentVariable("SYTETO_LOG_LEVEL", logLevel);
-        Environment.SetEnvironmentVariable("TLS_PEM_PATH", certPath);
-        Environment.SetEnvironmentVariable("TLS_KEY_PATH", keyPath);
+        foreach (var (name, value) in new[] { "SYTETO_METRICS_ENABLED", "SYTETO_LOG_LEVEL", "TLS_PEM_PATH", "TLS_KEY_PATH" }.Zip(values))
+        {
+            Environment.SetEnvironmentVariable(name, value);
+        }
+
         ConfigService.Initialize();
     }
 
@@ -34,17 +39,31 @@ public class RuleTests
         Assert.Equal(LogEventLevel.Information, ConfigService.SytetoLogLevel);
         Assert.True(ConfigService.CustomerManagedTlsEnabled);
         Assert.Null(ConfigService.CustomerManagedTlsCertificate);
-        Initialize(null!, null, null, null);
+        Initialize(null, null, null, null);
+    }
+
+    private sealed class SecretStore : IKubernetesClient
+    {
+        public Dictionary<string, string> Secrets { get; } = [];
+
+        public string? ReadSecret(string name) => Secrets.GetValueOrDefault(name);
+
+        public void WriteSecret(string name, string value) => Secrets[name] = value;
     }
 
     [Fact]
-    public void FileStorageKeepsValuesAcrossInstances()
+    public void StorageKeepsValuesAcrossInstancesInAFileOrOneSecret()
     {
-        File.Delete(Path.Combine(AppContext.BaseDirectory, "storage.json"));
-        new FileStorage(new LocalFilePersistance()).SetSensitiveValue("agent_controller_id", "ac-1");
-        var storage = new FileStorage(new LocalFilePersistance());
-        Assert.Equal("ac-1", storage.GetSensitiveValue("agent_controller_id"));
-        Assert.Equal(string.Empty, storage.GetSensitiveValue("client_secret"));
+        File.Delete(AppContext.BaseDirectory + "storage.json");
+        var client = new SecretStore();
+        foreach (var create in new Func<FileStorage>[] { () => new FileStorage(new LocalFilePersistance()), () => new KubernetesStorage(new KubernetesPersistance(client)) })
+        {
+            create().SetSensitiveValue("agent_controller_id", "ac-1");
+            Assert.Equal("ac-1", create().GetSensitiveValue("agent_controller_id"));
+            Assert.Equal(string.Empty, create().GetSensitiveValue("client_secret"));
+        }
+
+        Assert.Single(client.Secrets);
     }
 
     [Fact]
@@ -53,6 +72,16 @@ public class RuleTests
         var urls = new SytetoUrlService(new ConfigurationBuilder().AddInMemoryCollection([new("SYTETO_STACK_DOMAIN", "example.test")]).Build());
         Assert.Equal("https://t1.ec.example.test/api", urls.GetEdgeCtrl("t1", "/api"));
         Assert.Equal("https://ec.example.test", urls.GetEdgeCtrl(string.Empty, string.Empty));
+    }
+
+    [Fact]
+    public void CertificateNeedsRenewalWhenMissingOrWithinSevenDaysOfExpiry()
+    {
+        X509Certificate2 Expiring(int days) => new CertificateRequest("CN=x", ECDsa.Create(), HashAlgorithmName.SHA256)
+            .CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(days));
+        Assert.True(CertificateService.NeedsRenewal(null));
+        Assert.True(CertificateService.NeedsRenewal(Expiring(6)));
+        Assert.False(CertificateService.NeedsRenewal(Expiring(8)));
     }
 
     private sealed class CountingTokenRequests(int expiresIn, HttpStatusCode status) : ITokenRequestService

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace Syteto.AgentController.Controllers;
 
-[ApiExplorerSettings(IgnoreApi = true)]
 [Route("Error")]
 public class ErrorController : ControllerBase
 {

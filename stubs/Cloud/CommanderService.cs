@@ -1,4 +1,4 @@
-// Stand-in for the edge controller's gRPC API; part of the cloud stand-in (see Program.cs).
+// Stand-in for the edge controller's gRPC API, part of the cloud stand-in.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

@@ -1,10 +1,7 @@
-// Stand-in for the cloud, which commands agent controllers and can't be had here: registration, agent
-// tokens, the edge controller's gRPC API (it signs CSRs with its own CA), the instance metadata service
-// and the Kubernetes secrets API. Everything is kept in memory.
-// Usage: Cloud <port> <certificate file> [<days a signed certificate lasts>]
+// Stand-in for the cloud, which can't be had here: registration, agent tokens, the edge controller's gRPC
+// API, instance metadata and Kubernetes secrets, in memory. Args: <port> <certificate file> [<days>]
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
-using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -34,12 +31,8 @@ var kubernetesSecrets = new ConcurrentDictionary<string, JsonObject>();
 
 IResult Error(int status, string message) => Results.Json(new { success = false, message }, statusCode: status);
 string NewSecret() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
-string Attest(string provider)
-{
-    var document = new SignedCms(new ContentInfo(Encoding.UTF8.GetBytes($"{{\"provider\":\"{provider}\",\"instanceId\":\"{Environment.MachineName}\",\"issuedAt\":\"{DateTimeOffset.UtcNow:o}\"}}")));
-    document.ComputeSignature(new CmsSigner(ca));
-    return Convert.ToBase64String(document.Encode());
-}
+string Attest(string provider) =>
+    Convert.ToBase64String(Encoding.UTF8.GetBytes($"{{\"provider\":\"{provider}\",\"instanceId\":\"{Environment.MachineName}\"}}"));
 
 app.MapPost("/api/v1/agent-controllers/register", (JsonObject body) =>
 {
@@ -56,7 +49,7 @@ app.MapPost("/api/v1/agent-controllers/register", (JsonObject body) =>
     }
     else if (string.IsNullOrEmpty(id) || string.IsNullOrEmpty((string?)body["document"]))
     {
-        return Error(400, "A device code, or an agent controller id with an attestation document, is required.");
+        return Error(400, "A device code, or an id with an attestation, is required.");
     }
 
     Console.WriteLine($"Registered {id} by {(code != null ? "device code" : body["provider"] + " attestation")}");
@@ -94,26 +87,13 @@ app.MapGet("/metadata/attested/document", (HttpRequest request) =>
 app.MapGet("/api/v1/namespaces/{ns}/secrets/{name}", (string ns, string name) =>
     kubernetesSecrets.TryGetValue($"{ns}/{name}", out var secret) ? Results.Json(secret) : Error(404, $"Secret {ns}/{name} not found."));
 app.MapPut("/api/v1/namespaces/{ns}/secrets/{name}", (string ns, string name, JsonObject secret) =>
-{
-    if (!kubernetesSecrets.ContainsKey($"{ns}/{name}"))
-    {
-        return Error(404, $"Secret {ns}/{name} not found.");
-    }
-
-    Console.WriteLine($"Secret {ns}/{name} replaced");
-    return Results.Json(kubernetesSecrets[$"{ns}/{name}"] = secret);
-});
+    kubernetesSecrets.TryGetValue($"{ns}/{name}", out var old) && kubernetesSecrets.TryUpdate($"{ns}/{name}", secret, old)
+        ? Results.Json(secret)
+        : Error(404, $"Secret {ns}/{name} not found."));
 app.MapPost("/api/v1/namespaces/{ns}/secrets", (string ns, JsonObject secret) =>
-{
-    var name = (string?)secret["metadata"]?["name"];
-    if (!kubernetesSecrets.TryAdd($"{ns}/{name}", secret))
-    {
-        return Error(400, $"Secret {ns}/{name} already exists.");
-    }
-
-    Console.WriteLine($"Secret {ns}/{name} created");
-    return Results.Json(secret, statusCode: 201);
-});
+    kubernetesSecrets.TryAdd($"{ns}/{secret["metadata"]?["name"]}", secret)
+        ? Results.Json(secret, statusCode: 201)
+        : Error(400, "The secret already exists."));
 
 Console.WriteLine($"Cloud stand-in listening on https://localhost:{args[0]}");
 app.Run();

@@ -10,7 +10,7 @@ public static class LogEvents
         public enum ApplicationStartupService { Failed = 1300 }
         public enum KerberosAttestationCertificateExpirationMonitor { Failed = 1400 }
         public enum TlsCertificateReportingService { Failed = 1500 }
-        public enum ManagedTlsCertificateUpdater { Failed = 1600, Updated }
+        public enum ManagedTlsCertificateUpdater { Failed = 1600 }
         public enum ManagedTlsCertificateExpirationMonitor { NeedsRenewal = 1700 }
         public enum CloudHealthReportingService { Failed = 1800 }
         public enum LifecycleHostedService { Started = 1900 }

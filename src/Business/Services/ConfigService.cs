@@ -11,7 +11,7 @@ public static class ConfigService
     private static bool _httpPortDisabled;
     private static bool _metricsEnabled;
 
-    public static LogEventLevel SytetoLogLevel { get; private set; } = LogEventLevel.Information;
+    public static LogEventLevel SytetoLogLevel { get; private set; }
     public static bool CustomerManagedTlsEnabled { get; private set; }
     public static X509Certificate2? CustomerManagedTlsCertificate { get; private set; }
     public static string? ManagedTlsHostname { get; private set; }
@@ -20,32 +20,26 @@ public static class ConfigService
 
     public static void Initialize()
     {
+        static string? Read(string name) => Environment.GetEnvironmentVariable(name);
+        static bool IsTrue(string name) => string.Equals(Read(name), "true", StringComparison.OrdinalIgnoreCase);
+
         _httpPortDisabled = IsTrue("SYTETO_HTTP_PORT_DISABLED");
         _metricsEnabled = IsTrue("SYTETO_METRICS_ENABLED");
         KerberosAttestationEnabled = IsTrue("SYTETO_KERBEROS_ATTESTATION_ENABLED");
-        SytetoLogLevel = Enum.TryParse<LogEventLevel>(Environment.GetEnvironmentVariable("SYTETO_LOG_LEVEL"), true, out var level)
-            ? level
-            : LogEventLevel.Information;
-        ManagedTlsHostname = Environment.GetEnvironmentVariable("SYTETO_MANAGED_TLS_HOSTNAME");
-
-        var certPath = Environment.GetEnvironmentVariable("TLS_PEM_PATH");
-        var keyPath = Environment.GetEnvironmentVariable("TLS_KEY_PATH");
+        SytetoLogLevel = Enum.TryParse<LogEventLevel>(Read("SYTETO_LOG_LEVEL"), true, out var level) ? level : LogEventLevel.Information;
+        ManagedTlsHostname = Read("SYTETO_MANAGED_TLS_HOSTNAME");
+        var certPath = Read("TLS_PEM_PATH");
+        var keyPath = Read("TLS_KEY_PATH");
         CustomerManagedTlsEnabled = !string.IsNullOrEmpty(certPath) && !string.IsNullOrEmpty(keyPath);
-        CustomerManagedTlsCertificate = null;
-        if (CustomerManagedTlsEnabled)
+        try
         {
-            try
-            {
-                CustomerManagedTlsCertificate = X509Certificate2.CreateFromPemFile(certPath!, keyPath);
-            }
-            catch (Exception ex) when (ex is IOException or CryptographicException or ArgumentException)
-            {
-            }
+            CustomerManagedTlsCertificate = CustomerManagedTlsEnabled ? X509Certificate2.CreateFromPemFile(certPath!, keyPath) : null;
+        }
+        catch (Exception ex) when (ex is IOException or CryptographicException)
+        {
+            CustomerManagedTlsCertificate = null;
         }
     }
-
-    private static bool IsTrue(string name) =>
-        string.Equals(Environment.GetEnvironmentVariable(name), "true", StringComparison.OrdinalIgnoreCase);
 
     public static bool HttpPortDisabled() => _httpPortDisabled;
 
@@ -60,13 +54,9 @@ public static class ConfigService
     public static void SetHttpsEndpoints(IConfigurationRoot root, string? certPath = null, string? keyPath = null)
     {
         var provider = (KestrelConfigurationProvider)root.Providers.First(p => p is KestrelConfigurationProvider);
-        var endpoints = new List<(string Name, int Port)> { ("Https", GetPorts().Https) };
-        if (MetricsEnabled())
-        {
-            endpoints.Add(("HttpsPrometheus", GetMetricPorts().Https));
-        }
-
-        foreach (var (name, port) in endpoints)
+        foreach (var (name, port) in MetricsEnabled()
+            ? new[] { ("Https", GetPorts().Https), ("HttpsPrometheus", GetMetricPorts().Https) }
+            : [("Https", GetPorts().Https)])
         {
             provider.Set($"Kestrel:Endpoints:{name}:Url", $"https://*:{port}");
             if (certPath != null && keyPath != null)
@@ -89,16 +79,13 @@ public static class ConfigService
 
     public static void ConfigureKestrelIfCustomerManagedTlsEnabled(KestrelServerOptionsWrapper wrapper, IConfigurationRoot? root)
     {
-        var certificate = CustomerManagedTlsCertificate;
-        if (certificate == null || root == null)
+        if (CustomerManagedTlsCertificate is { } certificate && root != null)
         {
-            return;
-        }
-
-        wrapper.ConfigureHttpsDefaults(options => options.ServerCertificate = certificate);
-        if (!root.GetSection("Kestrel:Endpoints:Https").Exists())
-        {
-            SetHttpsEndpoints(root);
+            wrapper.ConfigureHttpsDefaults(options => options.ServerCertificate = certificate);
+            if (!root.GetSection("Kestrel:Endpoints:Https").Exists())
+            {
+                SetHttpsEndpoints(root);
+            }
         }
     }
 

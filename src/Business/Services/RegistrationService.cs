@@ -9,9 +9,7 @@ public class RegistrationService(
 {
     private static readonly Action<ILogger, string?, Exception?> LOGRegistrationFailed =
         LoggerMessage.Define<string?>(
-            LogLevel.Error,
-            EventIdGenerator.Generate(LogEvents.AgentController.RegistrationService.RegistrationFailed),
-            "Registration of the Agent Controller failed; {Message}");
+            LogLevel.Error, EventIdGenerator.Generate(LogEvents.AgentController.RegistrationService.RegistrationFailed), "Registration of the Agent Controller failed; {Message}");
 
     public async Task<bool> Register()
     {

@@ -8,9 +8,7 @@ public class KerberosAttestationCertificateExpirationMonitor(
 {
     private static readonly Action<ILogger, Exception?> LOGFailed =
         LoggerMessage.Define(
-            LogLevel.Error,
-            EventIdGenerator.Generate(LogEvents.AgentController.KerberosAttestationCertificateExpirationMonitor.Failed),
-            "Failed to obtain the Kerberos attestation certificate");
+            LogLevel.Error, EventIdGenerator.Generate(LogEvents.AgentController.KerberosAttestationCertificateExpirationMonitor.Failed), "Failed to obtain the Kerberos attestation certificate");
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {

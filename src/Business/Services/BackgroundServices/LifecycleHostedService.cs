@@ -7,9 +7,7 @@ public class LifecycleHostedService(WindowsServiceManager windowsServiceManager,
 {
     private static readonly Action<Microsoft.Extensions.Logging.ILogger, bool, Exception?> LOGStarted =
         LoggerMessage.Define<bool>(
-            LogLevel.Information,
-            EventIdGenerator.Generate(LogEvents.AgentController.LifecycleHostedService.Started),
-            "Agent Controller started; running as a Windows service: {IsWindowsService}");
+            LogLevel.Information, EventIdGenerator.Generate(LogEvents.AgentController.LifecycleHostedService.Started), "Agent Controller started; running as a Windows service: {IsWindowsService}");
 
     public Task StartAsync(CancellationToken cancellationToken)
     {

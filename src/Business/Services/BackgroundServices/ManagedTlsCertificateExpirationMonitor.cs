@@ -6,9 +6,7 @@ public class ManagedTlsCertificateExpirationMonitor(
 {
     private static readonly Action<ILogger, DateTime, Exception?> LOGNeedsRenewal =
         LoggerMessage.Define<DateTime>(
-            LogLevel.Warning,
-            EventIdGenerator.Generate(LogEvents.AgentController.ManagedTlsCertificateExpirationMonitor.NeedsRenewal),
-            "The managed TLS certificate needs renewal; it expires {NotAfter:o}");
+            LogLevel.Warning, EventIdGenerator.Generate(LogEvents.AgentController.ManagedTlsCertificateExpirationMonitor.NeedsRenewal), "The managed TLS certificate needs renewal; it expires {NotAfter:o}");
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {

@@ -8,14 +8,7 @@ public class ManagedTlsCertificateUpdater(
 {
     private static readonly Action<ILogger, Exception?> LOGFailed =
         LoggerMessage.Define(
-            LogLevel.Error,
-            EventIdGenerator.Generate(LogEvents.AgentController.ManagedTlsCertificateUpdater.Failed),
-            "Failed to update the managed TLS certificate");
-    private static readonly Action<ILogger, string, DateTime, Exception?> LOGUpdated =
-        LoggerMessage.Define<string, DateTime>(
-            LogLevel.Information,
-            EventIdGenerator.Generate(LogEvents.AgentController.ManagedTlsCertificateUpdater.Updated),
-            "Managed TLS certificate {Subject} installed; it expires {NotAfter:o}");
+            LogLevel.Error, EventIdGenerator.Generate(LogEvents.AgentController.ManagedTlsCertificateUpdater.Failed), "Failed to update the managed TLS certificate");
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
@@ -39,7 +32,6 @@ public class ManagedTlsCertificateUpdater(
                     File.WriteAllText(keyPath, certificate.GetECDsaPrivateKey()!.ExportPkcs8PrivateKeyPem());
                     ConfigService.SetHttpsEndpoints(kestrelConfigurationRoot, certPath, keyPath);
                     stateService.ManagedTlsCertificate = certificate;
-                    LOGUpdated(logger, certificate.Subject, certificate.NotAfter, null);
                 }
             }
             catch (Exception ex)

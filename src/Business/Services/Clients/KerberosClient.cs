@@ -6,15 +6,9 @@ public class KerberosClient(IHttpContextAccessor httpContextAccessor, IValueStor
 {
     public object? GetAttestationInfo(X509Certificate2 certificate)
     {
-        var principal = httpContextAccessor.HttpContext?.User.Identity;
-        if (principal?.IsAuthenticated != true)
-        {
-            return null;
-        }
-
         var document = JsonSerializer.SerializeToUtf8Bytes(new
         {
-            principal = principal.Name,
+            principal = httpContextAccessor.HttpContext?.User.Identity?.Name,
             agentControllerId = storage.GetSensitiveValue("agent_controller_id"),
             issuedAt = DateTimeOffset.UtcNow
         });

@@ -8,42 +8,30 @@ namespace Syteto.AgentController.Business.Services.Clients;
 public class KubernetesClient : IKubernetesClient
 {
     private const string ServiceAccountTokenPath = "/var/run/secrets/kubernetes.io/serviceaccount/token";
-    private const string SecretKey = "value";
 
     public static string GetServiceAccountToken() =>
         File.Exists(ServiceAccountTokenPath) ? File.ReadAllText(ServiceAccountTokenPath).Trim() : string.Empty;
 
-    public string? ReadSecret(string name)
+    private static T? Call<T>(Func<ICoreV1Operations, string, T> call, Func<ICoreV1Operations, string, T>? whenMissing = null)
     {
         var config = KubernetesClientConfiguration.InClusterConfig();
         using var client = new Kubernetes(config);
         try
         {
-            var secret = client.CoreV1.ReadNamespacedSecret(name, config.Namespace);
-            return secret.Data != null && secret.Data.TryGetValue(SecretKey, out var value) ? Encoding.UTF8.GetString(value) : null;
+            return call(client.CoreV1, config.Namespace);
         }
         catch (HttpOperationException ex) when (ex.Response.StatusCode == HttpStatusCode.NotFound)
         {
-            return null;
+            return whenMissing == null ? default : whenMissing(client.CoreV1, config.Namespace);
         }
     }
 
+    public string? ReadSecret(string name) =>
+        Call((api, ns) => api.ReadNamespacedSecret(name, ns))?.Data?.TryGetValue("value", out var value) == true ? Encoding.UTF8.GetString(value) : null;
+
     public void WriteSecret(string name, string value)
     {
-        var config = KubernetesClientConfiguration.InClusterConfig();
-        using var client = new Kubernetes(config);
-        var secret = new V1Secret
-        {
-            Metadata = new V1ObjectMeta { Name = name, NamespaceProperty = config.Namespace },
-            Data = new Dictionary<string, byte[]> { [SecretKey] = Encoding.UTF8.GetBytes(value) }
-        };
-        try
-        {
-            client.CoreV1.ReplaceNamespacedSecret(secret, name, config.Namespace);
-        }
-        catch (HttpOperationException ex) when (ex.Response.StatusCode == HttpStatusCode.NotFound)
-        {
-            client.CoreV1.CreateNamespacedSecret(secret, config.Namespace);
-        }
+        var secret = new V1Secret { Metadata = new() { Name = name }, Data = new Dictionary<string, byte[]> { ["value"] = Encoding.UTF8.GetBytes(value) } };
+        Call((api, ns) => api.ReplaceNamespacedSecret(secret, name, ns), (api, ns) => api.CreateNamespacedSecret(secret, ns));
     }
 }
