@@ -9,7 +9,6 @@ public static class ServiceCollectionExtensions
     public static IServiceCollection AddSystemMetrics(this IServiceCollection services, bool registerDefaultCollectors = true) =>
         services.AddHostedService<SystemMetricsHostedService>();
 
-    public static IServiceCollection AddSystemMetricCollector<T>(this IServiceCollection services)
-        where T : class, ISystemMetricCollector =>
+    public static IServiceCollection AddSystemMetricCollector<T>(this IServiceCollection services) where T : class, ISystemMetricCollector =>
         services.AddSingleton<ISystemMetricCollector, T>();
 }

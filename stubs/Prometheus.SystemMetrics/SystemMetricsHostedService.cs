@@ -3,9 +3,9 @@ using Microsoft.Extensions.Hosting;
 
 namespace Prometheus.SystemMetrics;
 
-internal class SystemMetricsHostedService(IEnumerable<ISystemMetricCollector> collectors) : IHostedService
+internal class SystemMetricsHostedService(IEnumerable<ISystemMetricCollector> collectors) : BackgroundService
 {
-    public Task StartAsync(CancellationToken cancellationToken)
+    protected override Task ExecuteAsync(CancellationToken stoppingToken)
     {
         foreach (var collector in collectors)
         {
@@ -21,6 +21,4 @@ internal class SystemMetricsHostedService(IEnumerable<ISystemMetricCollector> co
         });
         return Task.CompletedTask;
     }
-
-    public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }
