@@ -31,7 +31,8 @@ public class AgentJobTests
     {
         using (await Agent())
         {
-            await AssertAnswer(PostToken(), 503, "{\"statusCode\":503,\"message\":\"Not Available.\"}");
+            await AssertAnswer(PostToken(false), 400, string.Empty);
+            await AssertAnswer(Http.GetAsync($"{Local}/no"), 503, "{\"statusCode\":503,\"message\":\"Not Available.\"}");
             var health = await Health();
             Assert.Equal("Healthy", health.GetProperty("status").GetString());
             Assert.False(health.GetProperty("registered").GetBoolean());

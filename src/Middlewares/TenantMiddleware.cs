@@ -50,7 +50,7 @@ namespace Syteto.AgentController.Middlewares
 
                 using (LogContext.PushProperty("TenantId", tenantId))
                 {
-                    if (string.IsNullOrEmpty(tenantId) && !_excludedPaths.Any(x => context.Request.Path.Equals(x)))
+                    if (string.IsNullOrEmpty(tenantId) && !_excludedPaths.Any(x => context.Request.Path.StartsWithSegments(x)))
                     {
                         await GenerateErrorOutput(context, StatusCodes.Status503ServiceUnavailable, "Not Available.");
                         return;
