@@ -49,7 +49,7 @@ namespace Syteto.AgentController
                         // The provider is cast so endpoint URLs can be written into it directly;
                         // First throws if KestrelConfigurationSource did not yield a
                         // KestrelConfigurationProvider.
-                        var kestrelConfigProvider = (KestrelConfigurationProvider)KestrelConfigurationRoot.Providers.First(@as => @as is KestrelConfigurationProvider);
+                        var kestrelConfigProvider = (KestrelConfigurationProvider)KestrelConfigurationRoot.Providers.First(p => p is KestrelConfigurationProvider);
 
                         if (!ConfigService.HttpPortDisabled())
                         {

@@ -132,7 +132,7 @@ public class Startup
 
         // The gauge value is always 1; the version label carries the information, so dashboards
         // read the label rather than the value.
-        MetricGaugeTokenExpiration.WithLabels(HealthReporter.Version).Set(1);
+        MetricGaugeVersion.WithLabels(HealthReporter.Version).Set(1);
 
         services.AddControllers().AddJsonOptions(opt =>
         {
@@ -291,7 +291,7 @@ public class Startup
         services.AddSingleton<IMapper>(mapperConfig.CreateMapper()); // automapper
     }
 
-    public static readonly Gauge MetricGaugeTokenExpiration = Metrics.CreateGauge("version", "Agent Controller version.", "Version");
+    public static readonly Gauge MetricGaugeVersion = Metrics.CreateGauge("version", "Agent Controller version.", "Version");
 
     public void Configure(
         IApplicationBuilder app,
