@@ -325,7 +325,7 @@ public class Startup
             // The service is resolved before the certificate check so that a missing registration
             // throws at startup whenever customer-managed TLS is on, even if no certificate is
             // present.
-            var tlsCertificateSvc = (ITlsCertificateReportingService)serviceProvider.GetRequiredService(typeof(ITlsCertificateReportingService));
+            var tlsCertificateSvc = serviceProvider.GetRequiredService<ITlsCertificateReportingService>();
 
             if (ConfigService.CustomerManagedTlsCertificate == null)
             {

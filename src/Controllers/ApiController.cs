@@ -49,9 +49,7 @@ namespace Syteto.AgentController.Controllers
         )]
         public async Task<IActionResult> GetTokenForAgent()
         {
-            Microsoft.Extensions.Primitives.StringValues agentHeader;
-
-            if (!Request.Headers.TryGetValue("X-Syteto-AgentProxy", out agentHeader) ||
+            if (!Request.Headers.TryGetValue("X-Syteto-AgentProxy", out var agentHeader) ||
                 Microsoft.Extensions.Primitives.StringValues.IsNullOrEmpty(agentHeader))
             {
                 return BadRequest();

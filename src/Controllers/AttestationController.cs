@@ -24,7 +24,7 @@ namespace Syteto.AgentController.Controllers
             var conf = _stateService.GetKerberosAttestationInfo();
             if (conf is null)
             {
-                return StatusCode((int)System.Net.HttpStatusCode.ServiceUnavailable,
+                return StatusCode(StatusCodes.Status503ServiceUnavailable,
                     new GenericResponseDTO()
                     {
                         Success = false,
