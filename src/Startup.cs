@@ -452,7 +452,6 @@ public class Startup
 
     private static void LogEnvironmentVariables()
     {
-        // Simple, local formatters (no added dependencies)
         string FormatValue(string key)
         {
             var v = Environment.GetEnvironmentVariable(key);
